@@ -104,7 +104,7 @@ namespace MelsaNex.Casino
         /// one per market look.</summary>
         public static void LookPostfix(DK.PlayerSkins __instance, DK.BuildingType __0, ref DK.BuildingVisual __result)
         {
-            if (_inside || __0 == null || __0.name != DK.BuildingTypeName.CASINO || __instance == null || CasinoType.Market == null) return;
+            if (_inside || __0 == null || __0.name != DK.BuildingTypeName.Casino || __instance == null || CasinoType.Market == null) return;
             var when = _loadedFrame;
             // A request in the frame the data loaded in, or before any load, is left with the
             // game's own result.

@@ -184,7 +184,7 @@ internal static class SettingsWindow
         else if (_wheel is not null && _wheel.Texture != _texture) _ = _wheel.SetTexture(_texture);
         if (_sum is not null) _sum.Value = Tx.T("settings.sum",
             Wheel.Percent(Wheel.Outcome.Jackpot), Wheel.Percent(Wheel.Outcome.Gold, Wheel.Outcome.Each),
-            Wheel.Percent(Wheel.Outcome.Trap), Wheel.Percent(Wheel.Outcome.Robbers, Wheel.Outcome.Fire),
+            Wheel.Percent(Wheel.Outcome.Robbers, Wheel.Outcome.Fire),
             Wheel.Percent(Wheel.Outcome.Catastrophe));
     }
 }
