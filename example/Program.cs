@@ -83,7 +83,7 @@ public static class Example
     public static UiWindow OpenSettings()
     {
         SettingsBlock block = Ui.Blocks(SettingsPage.PlayOnline).First(b => b.Id == "org.melsanex.dicekingdoms.casino.lobby");
-        block.Find<UiButton>(block.Widgets.OfType<UiButton>().First().Label)!.Click();
+        block.Widgets.OfType<UiButton>().First().Click();
         return Ui.Windows.Last();
     }
 

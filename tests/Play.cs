@@ -34,6 +34,8 @@ internal static class Play
         Switch.Value = true;
         Casino.Rule.TrySet(true);
         foreach (var (rule, _) in Casino.Numbers) rule.TrySet(rule.Default);
+        // A frame after any data load, so that the look answers again.
+        UnityEngine.Engine.RunFrame();
     }
 
     // Ada, on this machine, against Bot; Ada has a University and a Casino when built.
