@@ -26,7 +26,7 @@ public static class Example
         settings.Close();
 
         Step("a match starts");
-        GameState state = GameState.StartMatch(20260801u, new Player { UserName = "Ada", civilization = Civilization.Viking },
+        GameState state = GameState.StartMatch(9u, new Player { UserName = "Ada", civilization = Civilization.Viking },
             new Player { UserName = "Bot", IsAI = true, civilization = Civilization.Maya });
         Island island = state.IslandOf(state.LocalPlayer);
 

@@ -165,23 +165,7 @@ internal static class SettingsWindow
                 + (editable ? Tx.T("settings.host") : Tx.T("settings.readonly"))
                 + (Casino.ChanceSum > 100 ? " " + Tx.T("settings.over", Casino.ChanceSum) : "");
 
-        var faces = Wheel.Faces;
-        // `_drawn` is compared by reference, so the disc is redrawn only when Wheel.Faces is a new
-        // array. Open clears `_drawn` so a new window always gets a fresh draw.
-        if (_texture == null || _drawn != faces)
-        {
-            Texture2D? old = _texture;
-            _texture = WheelArt.Disc(256, faces);
-            _drawn = faces;
-            _ = _wheel?.SetTexture(_texture);
-            // The old texture is destroyed only after the image points at the new one, so the
-            // image never shows a destroyed texture.
-            if (old != null) UnityEngine.Object.Destroy(old);
-            // Icons go on the image root's first child. If there is none, null is passed.
-            WheelArt.AddIcons(_wheel?.Root != null && _wheel.Root.childCount > 0 ? _wheel.Root.GetChild(0).gameObject : null,
-                faces, name => _ui?.Custom.Theme.Icon(name), 13);
-        }
-        else if (_wheel is not null && _wheel.Texture != _texture) _ = _wheel.SetTexture(_texture);
+        WheelArt.Draw(_wheel, ref _texture, ref _drawn, name => _ui?.Custom.Theme.Icon(name), 13);
         if (_sum is not null) _sum.Value = Tx.T("settings.sum",
             Wheel.Percent(Wheel.Outcome.Jackpot), Wheel.Percent(Wheel.Outcome.Gold, Wheel.Outcome.Each),
             Wheel.Percent(Wheel.Outcome.Robbers, Wheel.Outcome.Fire),

@@ -96,19 +96,8 @@ internal static class WheelWindow
         if (_win is null) return;
         MatchPlayer? local = Local();
         var (pending, cooldownEnd, face, faceTurn) = Wheel.StateFor(local?.Island);
+        WheelArt.Draw(_wheel, ref _texture, ref _drawn, name => _ui?.Custom.Theme.Icon(name), 18);
         var faces = Wheel.Faces;
-        if (_texture == null || _drawn != faces)
-        {
-            Texture2D? old = _texture;
-            _texture = WheelArt.Disc(256, faces);
-            _drawn = faces;
-            _ = _wheel?.SetTexture(_texture);
-            if (old != null) UnityEngine.Object.Destroy(old);
-            WheelArt.AddIcons(_wheel?.Root != null && _wheel.Root.childCount > 0 ? _wheel.Root.GetChild(0).gameObject : null,
-                faces, name => _ui?.Custom.Theme.Icon(name), 18);
-        }
-        else if (_wheel is not null && _wheel.Texture != _texture) _ = _wheel.SetTexture(_texture);
-
         if (_result is not null) _result.Value = _shown is { } r
             ? Tx.T("wheel.result", r.Face, Tx.T("outcome." + r.Outcome)) + " " + Tx.T("what." + r.Outcome, Casino.WinGold, Casino.WinEach)
             : "";
