@@ -40,7 +40,7 @@ internal static class WheelWindow
     {
         _ui = ui;
         Wheel.LocalResult += Show;
-        Casino.Rule.Changed += _ => Refresh();
+        // Every rule change raises Lobby.Changed too.
         ModCore.ModCore.Lobby.Changed += Refresh;
         ModCore.ModCore.Match.Started += Refresh;
         ModCore.ModCore.Match.Ended += Refresh;
