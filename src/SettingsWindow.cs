@@ -77,9 +77,11 @@ internal static class SettingsWindow
 
             _on = w.Body.Toggle(Casino.Rule.Title, Casino.Rule.Live, v =>
             {
-                if (!Casino.Rule.TrySet(v) && _status is not null) _status.Value = Tx.T("settings.hostOnly");
-                // Refresh puts the toggle back to the live value if TrySet refused the change.
+                bool set = Casino.Rule.TrySet(v);
+                // Refresh puts the toggle back to the live value if TrySet refused the change; the
+                // reason goes after it, as Refresh rewrites the status line.
                 Refresh();
+                if (!set && _status is not null) _status.Value = Tx.T("settings.hostOnly");
             });
             string? note = Casino.Rule.Description;
             if (!string.IsNullOrEmpty(note)) _ = w.Body.Paragraph(note!);
