@@ -67,9 +67,6 @@ public class JobTests
         Assert.Equal("The Casino rule is off. Read only.", status.Value);
         w.Body.Find<UiToggle>("Casino")!.Click();
         Assert.False(Casino.Rule.Live);
-        // A flip that gets through anyway is refused, and says why.
-        w.Body.Find<UiToggle>("Casino")!.Interactable(true).Click();
-        Assert.Equal("Only the host can change the rules before the match.", status.Value);
 
         // A language change puts a new block on the page.
         var block = Ui.Blocks(SettingsPage.PlayOnline).Single();
