@@ -171,22 +171,22 @@ namespace MelsaNex.Casino
             IconRenderer.PlayerColours(iconName, copy.gameObject, IconView.Building, w, h, sprites =>
             {
                 if (target == null || sprites == null) return;
-                var like2 = target.icons;
+                var oldIcons = target.icons;
                 // Keeps the old icon count: with 4 old icons and 3 rendered sprites, slots 0 to 2
                 // get the new sprites and slot 3 keeps its old one. Extra sprites beyond the old
                 // count are dropped.
-                int n = like2 != null ? like2.Length : sprites.Length;
+                int n = oldIcons != null ? oldIcons.Length : sprites.Length;
                 var icons = new Il2CppReferenceArray<Sprite>(n);
-                for (int i = 0; i < n; i++) icons[i] = i < sprites.Length ? sprites[i] : (like2 != null ? like2[i] : null);
+                for (int i = 0; i < n; i++) icons[i] = i < sprites.Length ? sprites[i] : (oldIcons != null ? oldIcons[i] : null);
                 target.icons = icons;
-                TextPictures(iconName, sprites, like2);
+                TextPictures(iconName, sprites, oldIcons);
             });
 
             return copy;
         }
 
         /// <summary>Registers the rendered icons as text pictures in place of the icons they replace, once per icon name.</summary>
-        static void TextPictures(string iconName, Sprite[] sprites, Il2CppReferenceArray<Sprite> like)
+        static void TextPictures(string iconName, Sprite[] sprites, Il2CppReferenceArray<Sprite> oldIcons)
         {
             try
             {
@@ -199,7 +199,7 @@ namespace MelsaNex.Casino
                     var sprite = sprites[i];
                     // Sprites beyond the old icons reuse the last old icon's name: with 2 old
                     // icons, sprite 2 pairs with icon 1.
-                    var model = like != null && like.Length > 0 ? like[Math.Min(i, like.Length - 1)] : null;
+                    var model = oldIcons != null && oldIcons.Length > 0 ? oldIcons[Math.Min(i, oldIcons.Length - 1)] : null;
                     if (sprite == null || model == null) continue;
                     entries.Add(new TextSprites.Entry(sprite.name, model.name, () => Sprites.ReadableCopy(sprite)));
                 }

@@ -175,9 +175,9 @@ namespace MelsaNex.Casino
         {
             try
             {
-                var q = __instance.buildingTypeFactors;
+                var factors = __instance.buildingTypeFactors;
                 // The pool keys factors by the shared Type, so each pool gets the casino once.
-                if (Type != null && q != null && !q.ContainsKey(Type)) q.Add(Type, 1);
+                if (Type != null && factors != null && !factors.ContainsKey(Type)) factors.Add(Type, 1);
             }
             catch (Exception e) { Plugin.Once("pooling", "casino (model pool): " + e); }
         }
