@@ -105,10 +105,9 @@ namespace MelsaNex.Casino
         public static void LookPostfix(DK.PlayerSkins __instance, DK.BuildingType __0, ref DK.BuildingVisual __result)
         {
             if (_inside || __0 == null || __0.name != DK.BuildingTypeName.Casino || __instance == null || CasinoType.Market == null) return;
-            var when = _loadedFrame;
             // A request in the frame the data loaded in, or before any load, is left with the
             // game's own result.
-            if (when < 0 || Time.frameCount <= when) return;
+            if (_loadedFrame < 0 || Time.frameCount <= _loadedFrame) return;
             _inside = true;
             try
             {
@@ -164,21 +163,20 @@ namespace MelsaNex.Casino
             var like = copy.icons != null && copy.icons.Length > 0 ? copy.icons[0] : null;
             var w = like != null ? Mathf.RoundToInt(like.rect.width) : 256;
             var h = like != null ? Mathf.RoundToInt(like.rect.height) : 256;
-            // The callback may run later, so the copy is checked again there before its icons are
-            // set.
-            var target = copy;
             var iconName = "org.melsanex.dicekingdoms.casino casino-" + style;
             IconRenderer.PlayerColours(iconName, copy.gameObject, IconView.Building, w, h, sprites =>
             {
-                if (target == null || sprites == null) return;
-                var oldIcons = target.icons;
+                // The callback may run later, so the copy is checked again here before its icons
+                // are set.
+                if (copy == null || sprites == null) return;
+                var oldIcons = copy.icons;
                 // Keeps the old icon count: with 4 old icons and 3 rendered sprites, slots 0 to 2
                 // get the new sprites and slot 3 keeps its old one. Extra sprites beyond the old
                 // count are dropped.
                 int n = oldIcons != null ? oldIcons.Length : sprites.Length;
                 var icons = new Il2CppReferenceArray<Sprite>(n);
                 for (int i = 0; i < n; i++) icons[i] = i < sprites.Length ? sprites[i] : (oldIcons != null ? oldIcons[i] : null);
-                target.icons = icons;
+                copy.icons = icons;
                 TextPictures(iconName, sprites, oldIcons);
             });
 

@@ -509,9 +509,8 @@ namespace MelsaNex.Casino
             {
                 if (!ClassInjector.IsTypeRegisteredInIl2Cpp<CasinoLater>())
                     ClassInjector.RegisterTypeInIl2Cpp<CasinoLater>();
-                var go = new GameObject("MelsaNex Casino Later");
-                go.hideFlags = HideFlags.HideAndDontSave;
-                _go = go;
+                _go = new GameObject("MelsaNex Casino Later");
+                _go.hideFlags = HideFlags.HideAndDontSave;
                 UnityEngine.Object.DontDestroyOnLoad(_go);
                 _go.AddComponent<CasinoLater>();
             }
@@ -529,8 +528,7 @@ namespace MelsaNex.Casino
             Pending.RemoveAll(p => p.Frame < now);
             foreach (var p in due)
             {
-                var work = p.Work;
-                try { work(); }
+                try { p.Work(); }
                 catch (Exception e) { Plugin.Once("later", "casino (later): " + e); }
             }
             // With nothing pending the object is deactivated so Update stops running every frame;
