@@ -207,22 +207,22 @@ internal static partial class Wheel
                 {
                     case Outcome.Jackpot:
                         foreach (Player opponent in Others(player))
-                            extra.Add(new DisasterOccurrence((Disaster)disasters.tsunami, player, opponent, Next(seed, n++)));
+                            extra.Add(new DisasterOccurrence(disasters.tsunami, player, opponent, Next(seed, n++)));
                         break;
                     case Outcome.Robbers:
                     {
                         List<Player> others = Others(player);
                         if (others.Count > 0)
-                            extra.Add(new DisasterOccurrence((Disaster)disasters.robbers,
+                            extra.Add(new DisasterOccurrence(disasters.robbers,
                                 others[(int)((seed >> 7) % (uint)others.Count)], player, Next(seed, n++)));
                         break;
                     }
                     case Outcome.Fire:
-                        extra.Add(new DisasterOccurrence((Disaster)disasters.fire, player, player, Next(seed, n++)));
+                        extra.Add(new DisasterOccurrence(disasters.fire, player, player, Next(seed, n++)));
                         break;
                     case Outcome.Catastrophe:
-                        extra.Add(new DisasterOccurrence((Disaster)disasters.tsunami, player, player, Next(seed, n++)));
-                        extra.Add(new DisasterOccurrence((Disaster)disasters.meteorite, player, player, Next(seed, n++)));
+                        extra.Add(new DisasterOccurrence(disasters.tsunami, player, player, Next(seed, n++)));
+                        extra.Add(new DisasterOccurrence(disasters.meteorite, player, player, Next(seed, n++)));
                         break;
                 }
             }
