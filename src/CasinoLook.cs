@@ -262,7 +262,7 @@ namespace MelsaNex.Casino
 
             // Built from the first 12 hex digits of the SHA-1 of the compressed bytes, so changing
             // the bundled model changes the version passed to the loader.
-            var version = "1.0.2+" + Convert.ToHexString(SHA1.HashData(gz)).Substring(0, 12);
+            var version = Plugin.Version + "+" + Convert.ToHexString(SHA1.HashData(gz)).Substring(0, 12);
             var mesh = ModCore.Tools.Meshes.LoadDkmesh("casino-" + style,
                 () => new GZipStream(new MemoryStream(gz), CompressionMode.Decompress), version, out _, out _);
             mesh.name = "casino-" + style;
